@@ -131,7 +131,7 @@ public class OracleParameterCollection
 	}
 }
 
-public class OracleCommand
+public class OracleCommand : IDisposable
 {
 	// Oracle's "returning ID into :NEWID" is PostgreSQL's "returning ID", its value put into NEWID.
 	private static Regex returningInto = new Regex(@"returning\s+(\w+)\s+into\s+:(\w+)", RegexOptions.IgnoreCase);
@@ -141,7 +141,6 @@ public class OracleCommand
 	public CommandType CommandType { get; set; }
 	public bool BindByName { get; set; }
 	public OracleParameterCollection Parameters { get; } = new OracleParameterCollection();
-	public UpdateRowSource UpdatedRowSource { get; set; } = UpdateRowSource.Both;
 
 	public OracleCommand() { }
 
@@ -169,7 +168,7 @@ public class OracleCommand
 		{
 			if (returnParameter == null) return command.ExecuteNonQuery();
 			Parameters[returnParameter].Value = command.ExecuteScalar();
-			return 1;
+			return (Parameters[returnParameter].Value == null) ? 0 : 1;
 		}
 	}
 
@@ -181,6 +180,9 @@ public class OracleCommand
 		using (var reader = command.ExecuteReader())
 			return new OracleDataReader(reader);
 	}
+
+	// Each run's PostgreSQL command is disposed when it ends, so there is nothing left to release.
+	public void Dispose() { }
 }
 
 public class OracleDataReader : IDisposable
