@@ -65,7 +65,7 @@ public class LibTests
 	}
 
 	[Fact]
-	public void J1_ExampleTakesProfileFromCommandLine()
+	public void ExampleTakesProfileFromCommandLine()
 	{
 		var (output, code) = RunExample("", "-p=Missing");
 		Assert.Equal(1, code);
@@ -77,7 +77,7 @@ public class LibTests
 	}
 
 	[Fact]
-	public void J2_ProfileFieldsDecode()
+	public void ProfileFieldsDecode()
 	{
 		WriteProfile("Full", "full", "STACJA 2", "user", "secret", "base", "server", "1521", "1");
 		var profiles = new DravonexProfiles("Full");
@@ -89,7 +89,7 @@ public class LibTests
 	}
 
 	[Fact]
-	public void J2_ProfileErrorsAreReported()
+	public void ProfileErrorsAreReported()
 	{
 		var missing = new DravonexProfiles("Missing");
 		Assert.False(missing.ProfilOK);
@@ -114,7 +114,7 @@ public class LibTests
 	}
 
 	[Fact]
-	public void J3_ProfilExists()
+	public void ProfilExists()
 	{
 		var profiles = new DravonexProfiles("Test");
 		Assert.True(profiles.ProfilExists("Test"));
@@ -122,7 +122,7 @@ public class LibTests
 	}
 
 	[Fact]
-	public void J4_ConnectStrings()
+	public void ConnectStrings()
 	{
 		WriteProfile("Xe", "Xe", "S", "u", "p", "XE", "", "1521", "0");
 		WriteProfile("Host", "Host", "S", "u", "p", "dbhost", "", "1521", "0");
@@ -139,7 +139,7 @@ public class LibTests
 	}
 
 	[Fact]
-	public void J5_ConnectAndDisconnect()
+	public void ConnectAndDisconnect()
 	{
 		var db = Connected();
 		Assert.True(db.DB.connected);
@@ -154,7 +154,7 @@ public class LibTests
 	}
 
 	[Fact]
-	public void J5_WrongPasswordGivesServerError()
+	public void WrongPasswordGivesServerError()
 	{
 		WriteProfile("Bad", "Bad", "TEST1", "dravonex", "wrong", "dravonex", "localhost", "5432", "1");
 		var db = new DravonexDBComponents();
@@ -167,7 +167,7 @@ public class LibTests
 	[InlineData("Centrala", ApplicationType.atNieokreslona, ApplicationType.atCentrala)]
 	[InlineData("Hurtownia", ApplicationType.atNieokreslona, ApplicationType.atHurtowniaPaliw)]
 	[InlineData("Nieznana", ApplicationType.atCentrala, ApplicationType.atCentrala)]
-	public void J6_ApplicationType(string wersja, ApplicationType given, ApplicationType expected)
+	public void ApplicationTypeIsReadFromTablesver(string wersja, ApplicationType given, ApplicationType expected)
 	{
 		var db = Connected();
 		string update = "update tablesver set MajVersion=:MAJ, MinVersion=:MIN, Wersja=:WERSJA";
@@ -191,7 +191,7 @@ public class LibTests
 	}
 
 	[Fact]
-	public void J7_TypedValuesRoundTrip()
+	public void TypedValuesRoundTrip()
 	{
 		var reg = Connected().globalReg;
 		var when = new DateTime(2026, 12, 13, 10, 20, 30);
@@ -209,7 +209,7 @@ public class LibTests
 	}
 
 	[Fact]
-	public void J7_ExistingVariableIsUpdatedInPlace()
+	public void ExistingVariableIsUpdatedInPlace()
 	{
 		var db = Connected();
 		Assert.True(db.globalReg.setInt(run, run, 5));
@@ -223,7 +223,7 @@ public class LibTests
 	}
 
 	[Fact]
-	public void J7_MissingVariableGivesDefaultAndIsStoredOnRequest()
+	public void MissingVariableGivesDefaultAndIsStoredOnRequest()
 	{
 		var reg = Connected().localReg;
 		Assert.Equal(7, reg.getInt(run, "Missing", 7));
@@ -235,7 +235,7 @@ public class LibTests
 	}
 
 	[Fact]
-	public void J7_DateTimeFromText()
+	public void DateTimeFromText()
 	{
 		var reg = Connected().globalReg;
 		Assert.True(reg.setDateTime(run, "Seconds", "2026-12-13 10:20:30"));
@@ -249,7 +249,7 @@ public class LibTests
 	}
 
 	[Fact]
-	public void J7_GlobalAndLocalRegistriesAreSeparate()
+	public void GlobalAndLocalRegistriesAreSeparate()
 	{
 		var db = Connected();
 		Assert.True(db.globalReg.setStr(run, "Where", "global"));
@@ -259,7 +259,7 @@ public class LibTests
 	}
 
 	[Fact]
-	public void J8_LoggedUserHasOwnRegistry()
+	public void LoggedUserHasOwnRegistry()
 	{
 		var db = Connected();
 		Assert.Null(db.userReg);
